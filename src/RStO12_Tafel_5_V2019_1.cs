@@ -39,7 +39,6 @@ namespace Subassembly
             else
             {
                 // The ProxyDllTemplate.tpl doesn't exist, meaning we are running against the Release building of CMC. Then we just use the existing Proxy dll.
-                return;
             }
         
             if (bRecreateProxyDll)

@@ -72,5 +72,14 @@ namespace Tests
             Assert.Equal(Calls, output.Replace("\r", ""));
             Assert.Equal(old, File.GetLastWriteTime(helper));
         }
+
+        [Fact]
+        public void WithoutTemplateExistingHelperIsUsed()
+        {
+            string dir = Lay(true);
+            File.Delete(Path.Combine(dir, Template));
+            Assert.Equal(0, Run(dir, out string output));
+            Assert.Equal(Calls, output.Replace("\r", ""));
+        }
     }
 }
