@@ -105,7 +105,10 @@ namespace Subassembly
                 {
                     // Compile errors surface here as an exception thrown from the static
                     // constructor, which makes this type unusable for the rest of the process.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    string message = "Failed to compile assembly from source!";
+                    foreach (System.CodeDom.Compiler.CompilerError error in results.Errors)
+                        message += Environment.NewLine + error.ToString();
+                    throw new System.ApplicationException(message);
                 }
             }
             finally

@@ -81,5 +81,17 @@ namespace Tests
             Assert.Equal(0, Run(dir, out string output));
             Assert.Equal(Calls, output.Replace("\r", ""));
         }
+
+        [Fact]
+        public void TemplateThatDoesNotCompileReportsCompilerErrors()
+        {
+            string dir = Lay(true);
+            File.SetLastWriteTime(Path.Combine(dir, Helper), DateTime.Now.AddHours(-1));
+            File.WriteAllText(Path.Combine(dir, Template), "class {");
+            Assert.NotEqual(0, Run(dir, out string output));
+            Assert.Contains("Failed to compile assembly from source!", output);
+            Assert.Contains("error CS", output);
+            Assert.False(File.Exists(Path.Combine(dir, Helper)));
+        }
     }
 }
