@@ -82,12 +82,13 @@ namespace Subassembly
                 _GetInputParametersMethod = tp.GetMethod("GetInputParameters");
                 _GetOutputParametersMethod = tp.GetMethod("GetOutputParameters");
             
-                // Any failure here is swallowed and leaves the proxy and method fields null; later
-                // calls then fail inside the wrappers rather than here.
+                // Any failure here is thrown from the static constructor with its cause, as
+                // compile errors are.
                 _subassemblyProxy = Activator.CreateInstance(tp); 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new System.ApplicationException("Failed to load the proxy DLL " + dllFile + "!", e);
             }        
         }
         
