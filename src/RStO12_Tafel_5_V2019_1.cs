@@ -44,23 +44,19 @@ namespace Subassembly
             if (bRecreateProxyDll)
             {
                 //Get the c# codes;
-                string code_ = File.ReadAllText(tpl_file);
+                string code = File.ReadAllText(tpl_file);
                 // These placeholder names must match the template exactly; an unmatched
                 // placeholder stays in the source and will likely fail to compile.
-                string code_1 = code_.Replace("%SubassemblyClassName_Proxy%", "RStO12_Tafel_5_V2019_1");
-                string codeAll = code_1.Replace("%XamlFileName_Proxy%", "2af68d43ace5406f8162dd5d79b2496a");
-                codeAll = codeAll.Replace("%Version_Proxy%", "13.0.613.0");
+                code = code.Replace("%SubassemblyClassName_Proxy%", "RStO12_Tafel_5_V2019_1");
+                code = code.Replace("%XamlFileName_Proxy%", "2af68d43ace5406f8162dd5d79b2496a");
+                code = code.Replace("%Version_Proxy%", "13.0.613.0");
                 
-                string file1 = "System.Windows.Forms.dll";
-                string file2 = "Microsoft.CSharp.dll";
-                string file3 = "System.dll";
-            
-                string[] assembliesReferenced = { file1, file2, file3 };
+                string[] assembliesReferenced = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
                 // The old DLL is removed before compiling, so a failed compile leaves no DLL and
                 // the next start tries again.
                 if (File.Exists(proxyDllPath))
                     File.Delete(proxyDllPath);
-                CompileCodes(codeAll, assembliesReferenced, proxyDllPath);
+                CompileCodes(code, assembliesReferenced, proxyDllPath);
             }
             
             InitializeMethods(proxyDllPath);   
